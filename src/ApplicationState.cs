@@ -224,6 +224,19 @@ namespace torneTec.SessionManagerGUI
         public string AppDirLicUtil { get; private set; }
         public string AppDirBin { get; private set; }
 
+        /// <summary>
+        /// The program's folder of the current user (ApplicationData\torneTec\InstallationManager),
+        /// created on first use.
+        /// </summary>
+        public string UserDirectory
+        {
+            get
+            {
+                string applicationData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                return Directory.CreateDirectory(Path.Combine(applicationData, "torneTec", "InstallationManager")).FullName;
+            }
+        }
+
         #endregion // Information On SessionManager Application
 
         #region State Of SessionManager Controller

@@ -16,6 +16,7 @@ using torneTec.SessionManagerGUI.LicenseKeyStore;
 using System.Text;
 using Microsoft.Win32;
 using torneTec.SessionManagerGUI.UserMessages;
+using torneTec.SessionManagerInterfaces;
 using System.Diagnostics.CodeAnalysis;
 using DevExpress.Xpf.Grid;
 using DevExpress.Data;

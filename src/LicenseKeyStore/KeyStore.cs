@@ -10,11 +10,9 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
     using torneTec.SessionManagerGUI.LicenseInfoView;
     using torneTec.SessionManagerGUI.Properties;
 
-    using SessionManager.Internal;
 
     using ICSharpCode.SharpZipLib.Zip;
 
-    using LicenseKeyAccessInterfaces;
     using torneTec.SessionManagerGUI.UserMessages;
     using torneTec.SessionManagerInterfaces.Enums;
 

@@ -119,7 +119,7 @@ namespace SessionManagerGUI
                 // still casts and falls to the default tab in ShowView.
                 ApplicationState.ManagerViews managerViews = (ApplicationState.ManagerViews)((IntPtr)cds.dwData).ToInt32();
 
-                if (managerViews != ApplicationState.ManagerViews.NoView)
+                if (managerViews != ApplicationState.ManagerViews.Undefined)
                 {
                     ShowView(managerViews);
 
@@ -233,7 +233,7 @@ namespace SessionManagerGUI
         }
 
         /// <summary>
-        /// ProgramFaultView shares the Diagnostics tab; NoView and unknown values fall back to the
+        /// ProgramFaultView shares the Diagnostics tab; Undefined and unknown values fall back to the
         /// Installations tab.
         /// </summary>
         private void ShowView(ApplicationState.ManagerViews showView)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using torneTec.Common.Matlab;
-using torneTec.SessionManagerGUI.BatchProgress;
 using torneTec.SessionManagerGUI.UserMessages;
 using torneTec.SessionManagerGUI.Utils;
 

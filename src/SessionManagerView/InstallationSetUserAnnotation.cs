@@ -11,6 +11,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
     /// <summary>
     /// Handles the user properties of a dsp dialog.
     /// </summary>
+    [Serializable]
     public class InstallationSetUserAnnotation
     {
         /// <summary>
@@ -145,6 +146,31 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             {
                 // The message mentions loading although this path also runs on save.
                 MessageHandler.Instance.WriteExceptionToLog("Loading of user annotations failed.", e, true);
+            }
+        }
+
+        /// <summary>
+        /// Can the annotation file be written? The file is opened for writing and left as it was.
+        /// </summary>
+        internal static bool VerifyPreconditionsForUserAnnotations()
+        {
+            try
+            {
+                string fileName = Path.Combine(ApplicationState.Instance.UserDirectory, "Settings.prj");
+                bool existed = File.Exists(fileName);
+                using (new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write))
+                {
+                }
+                if (!existed)
+                {
+                    File.Delete(fileName);
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                MessageHandler.Instance.WriteExceptionToLog("User annotations cannot be written.", e, true);
+                return false;
             }
         }
 

@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Xml;
+
+namespace torneTec.SessionManagerGUI.Utils
+{
+    /// <summary>
+    /// Reads and writes an object of type T as an XML file (data contract form, which also holds
+    /// dictionaries).
+    /// </summary>
+    public class XmlSerializableGenericObject<T> : IDisposable
+    {
+        private readonly DataContractSerializer serializer = new DataContractSerializer(typeof(T));
+
+        public T ReadFromFile(string fileName)
+        {
+            using (FileStream stream = File.OpenRead(fileName))
+            {
+                return (T)this.serializer.ReadObject(stream);
+            }
+        }
+
+        /// <summary>
+        /// Replaces the file with the object.
+        /// </summary>
+        public void WriteToFile(string fileName, T value)
+        {
+            using (XmlWriter writer = XmlWriter.Create(fileName, new XmlWriterSettings { Indent = true }))
+            {
+                this.serializer.WriteObject(writer, value);
+            }
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
