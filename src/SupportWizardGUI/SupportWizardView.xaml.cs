@@ -151,6 +151,7 @@ namespace torneTec.SessionManagerGUI.SupportWizardGUI
             this.supportManager = supportManager;
 
             this.InitializeComponent();
+            this.DataContext = supportManager;
             displayMailError = new AsyncDisplayMailError(this);
             this.PreviewMouseDown += new MouseButtonEventHandler(this.SupportWizardView_PreviewMouseDown);
             this.PreviewKeyDown += new KeyEventHandler(this.SupportWizardView_PreviewKeyDown);
@@ -830,7 +831,7 @@ namespace torneTec.SessionManagerGUI.SupportWizardGUI
         {
             // The visible progress bar shows that a worker is running. Only then is the user asked
             // before closing, and e.Cancel is left alone otherwise.
-            if (this.progressBarCollecting.IsVisible)
+            if (this.progressBarCollecting.Visibility == Visibility.Visible)
             {
                 if (MessageHandler.Instance.WriteToLogAndDisplay(Properties.Resources.SupView_CloseApplication, Properties.Resources.IM_CaptionInstallationManager,
                     MessageBoxButton.YesNo, MessageBoxImage.None) == MessageBoxResult.Yes)

@@ -2,6 +2,7 @@
 // repository: the members the Installation Manager calls.
 namespace torneTec.SupportManager.Interfaces
 {
+    using System.Collections.Generic;
     using torneTec.SessionManagerInterfaces.Support;
 
     /// <summary>
@@ -9,6 +10,9 @@ namespace torneTec.SupportManager.Interfaces
     /// </summary>
     public interface ISupportInformationGroup : ISelectable
     {
+        string DisplayName { get; }
+
+        IEnumerable<ISupportInformationCategory> Categories { get; }
     }
 
     /// <summary>
@@ -16,5 +20,8 @@ namespace torneTec.SupportManager.Interfaces
     /// </summary>
     public interface ISupportInformationCategory : ISelectable
     {
+        string DisplayName { get; }
+
+        IEnumerable<ISupportInformationWrapper> Items { get; }
     }
 }

@@ -2,6 +2,8 @@
 // repository: the members the Installation Manager calls.
 namespace torneTec.SessionManagerInterfaces.Support
 {
+    using System.ComponentModel;
+
     /// <summary>
     /// An entry of the information tree that the user can select; null means partly selected.
     /// </summary>
@@ -63,8 +65,24 @@ namespace torneTec.SessionManagerInterfaces.Support
     /// <summary>
     /// What the user tells about the problem.
     /// </summary>
-    public class UserInformation
+    public class UserInformation : INotifyPropertyChanged
     {
-        public string Description { get; set; }
+        private string description;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public string Description
+        {
+            get
+            {
+                return this.description;
+            }
+
+            set
+            {
+                this.description = value;
+                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Description"));
+            }
+        }
     }
 }
