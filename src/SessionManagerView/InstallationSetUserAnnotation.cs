@@ -186,8 +186,8 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             {
                 if (File.Exists(annotationFileName))
                 {
-                    // A read failure throws out of here; LoadUserAnnotations(IEnumerable) has no
-                    // handler of its own, so it reaches that caller.
+                    // A corrupted file gives null; a file that cannot be opened throws out of
+                    // here, and LoadUserAnnotations(IEnumerable) has no handler of its own.
                     loadedAnnotations = xmlWrapper.ReadFromFile(annotationFileName);
                 }
             }

@@ -975,8 +975,6 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 
         private void RefreshButtonState()
         {
-            // Clears the root lookup without refilling it, so ApplyToRelatedInstallationSets finds
-            // no related sets after any action.
             this.root2InstallationSet.Clear();
 
             PreconditionValidator.Instance.Refresh();
@@ -986,6 +984,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 
             foreach (InstallationSetInfo instSetInfo in this.InstallationSetInfos)
             {
+                this.root2InstallationSet[instSetInfo.RootDirectory] = instSetInfo.InstallationSet;
                 instSetInfo.IsActive = instSetInfo.InstallationSet.IsActive;
 
                 if (!isRoot || isSystemReboot)

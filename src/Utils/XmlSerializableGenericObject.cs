@@ -13,11 +13,21 @@ namespace torneTec.SessionManagerGUI.Utils
     {
         private readonly DataContractSerializer serializer = new DataContractSerializer(typeof(T));
 
+        /// <summary>
+        /// Reads the object; the default of T when the file does not hold one (corrupted).
+        /// </summary>
         public T ReadFromFile(string fileName)
         {
             using (FileStream stream = File.OpenRead(fileName))
             {
-                return (T)this.serializer.ReadObject(stream);
+                try
+                {
+                    return (T)this.serializer.ReadObject(stream);
+                }
+                catch (SerializationException)
+                {
+                    return default(T);
+                }
             }
         }
 
