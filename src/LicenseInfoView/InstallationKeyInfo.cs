@@ -1,7 +1,9 @@
 namespace torneTec.SessionManagerGUI.LicenseInfoView
 {
-    using System;
     using System.Collections.ObjectModel;
+    using System.Globalization;
+    using System.Linq;
+    using torneTec.SessionManagerGUI.FileAccessor;
 
     /// <summary>
     /// Row of the Installation Keys grid: the content of a selected key file of the key store.
@@ -10,27 +12,69 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
     {
         private static readonly ObservableCollection<InstallationKeyInfo> table = new ObservableCollection<InstallationKeyInfo>();
 
+        private readonly KeyDiskViewModel kdvm;
+
+        private InstallationKeyInfo(KeyDiskViewModel kdvm)
+        {
+            this.kdvm = kdvm;
+        }
+
         public static ObservableCollection<InstallationKeyInfo> Table
         {
             get { return table; }
         }
 
-        public string FileName { get; private set; }
+        public string FileName
+        {
+            get { return this.kdvm.Path; }
+        }
 
-        public string CDName { get; private set; }
+        public string CDName
+        {
+            get { return this.kdvm.Item.Release; }
+        }
 
-        public string KeyName { get; private set; }
+        public string KeyName
+        {
+            get { return this.Key.KeyName; }
+        }
 
-        public string Version { get; private set; }
+        public string Version
+        {
+            get { return this.Key.Version; }
+        }
 
-        public string CDBuildNo { get; private set; }
+        public string CDBuildNo
+        {
+            get { return this.Key.CdBuildNumber.ToString(CultureInfo.InvariantCulture); }
+        }
 
-        public string CDVersion { get; private set; }
+        public string CDVersion
+        {
+            get { return this.Key.CdVersion; }
+        }
 
         public string Product { get; private set; }
 
-        internal static void Add(KeyDiskViewModel kdvm) => throw new NotImplementedException();
+        private KeyFileItem Key
+        {
+            get { return this.kdvm.Item.KeyFile; }
+        }
 
-        internal static void Remove(KeyDiskViewModel kdvm) => throw new NotImplementedException();
+        internal static void Add(KeyDiskViewModel kdvm)
+        {
+            if (!table.Any(info => info.kdvm == kdvm))
+            {
+                table.Add(new InstallationKeyInfo(kdvm));
+            }
+        }
+
+        internal static void Remove(KeyDiskViewModel kdvm)
+        {
+            foreach (var info in table.Where(info => info.kdvm == kdvm).ToList())
+            {
+                table.Remove(info);
+            }
+        }
     }
 }
