@@ -72,16 +72,17 @@ namespace torneTec.SessionManagerGUI.Utils
                         SystemService.AddModifyRightForEveryone(licBackupRoot);
 
                         // New folders are added to the existing backup "root" directory.
-                        if (!Directory.Exists(path))
+                        DirectoryInfo targetDirInfo = licBackupRoot.CreateSubdirectory(path);
+                        backup.AddBackupLocationIfRequired(targetDirInfo);
+                        if (!File.Exists(Path.Combine(targetDirInfo.FullName, sessFileInfo.Name)))
                         {
-                            DirectoryInfo targetDirInfo = licBackupRoot.CreateSubdirectory(path);
                             SystemService.AddModifyRightForEveryone(targetDirInfo);
 
                             if (sessFileInfo.Exists)
                             {
-                                // Each backup folder holds the copy under the fixed name
-                                // license.dsp, which Restore looks for.
-                                FileInfo fileInfoCopy = sessFileInfo.CopyTo(Path.Combine(targetDirInfo.FullName, "license.dsp"), true);
+                                // Each backup folder holds the copy under the license file's own
+                                // name, which Restore looks for.
+                                FileInfo fileInfoCopy = sessFileInfo.CopyTo(Path.Combine(targetDirInfo.FullName, sessFileInfo.Name), true);
                                 SystemService.AddModifyRightForEveryone(fileInfoCopy);
                             }
                         }
@@ -95,7 +96,7 @@ namespace torneTec.SessionManagerGUI.Utils
             }
 
             if (!bIsSuccess)
-                path = String.Empty;
+                resultUniqueName = String.Empty;
             return resultUniqueName;
         }
 
@@ -116,14 +117,12 @@ namespace torneTec.SessionManagerGUI.Utils
         }
 
         /// <summary>
-        /// Copies license.dsp back over each license file from the backup folder matching the time
-        /// stamp; the folder name format must match the one backups are created with, or nothing is
-        /// found.
+        /// Copies each license file back from the backup folder matching the time stamp.
         /// </summary>
         public bool Restore(DateTime timeStamp)
         {
             ISessionManager sessionManager = ApplicationState.Instance.SessionManager;
-            String restorePath = String.Format("{0:yyyy-MM-dd hh-mm-ss-tt}", timeStamp);
+            String restorePath = LicenseBackupItem.DateTimeToTimeStamp(timeStamp);
 
 
             foreach (IInstallationSet set in sessionManager.InstallationSets)
@@ -146,7 +145,7 @@ namespace torneTec.SessionManagerGUI.Utils
                             if (correspondingDirs.Length == 1)
                             {
                                 DirectoryInfo dirInfoRestore = correspondingDirs[0];
-                                FileInfo[] licFiles = dirInfoRestore.GetFiles("license.dsp");
+                                FileInfo[] licFiles = dirInfoRestore.GetFiles(sessionFileInfo.Name);
                                 if (licFiles.Length == 1)
                                 {
                                     licFiles[0].CopyTo(sessionFileInfo.FullName, true);
