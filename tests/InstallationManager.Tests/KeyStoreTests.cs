@@ -199,6 +199,20 @@ namespace InstallationManager.Tests
         }
 
         [Fact]
+        public void RenewingByKeyStoreTakesTheStoresRuntimeLicenseFiles()
+        {
+            string set = Directory.CreateDirectory(Path.Combine(this.folder, "set")).FullName;
+            File.WriteAllLines(Path.Combine(set, "license.dsp"), new[] { Early });
+            TestData.StartSessionManager(this.folder, TestData.InstallationSet("Set", set, "TARGETLINK", new XElement("LicenseFile", Path.Combine(set, "license.dsp"))));
+            File.WriteAllLines(Path.Combine(this.folder, "renewal.dsp"), new[] { Late });
+            bool duplicate;
+            KeyDiskViewModel.Add(KeyStore.Instance.GetById(KeyStore.Instance.Add(Path.Combine(this.folder, "renewal.dsp"), out duplicate)));
+
+            Assert.True(RuntimeLicenseViewModel.RenewLicensesByKeyStore());
+            Assert.Equal(new[] { Late }, File.ReadAllLines(Path.Combine(set, "license.dsp")));
+        }
+
+        [Fact]
         public void TheKindFollowsTheExtensionOrTheContent()
         {
             Assert.Equal(FileKind.RuntimeFile, this.AddShown(this.License("licenses.txt", Early)).Kind);
