@@ -66,7 +66,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
     }
 
     /// <summary>
-    /// Integrates a TargetLink or TargetLink Blockset set into a classic torneTec set.
+    /// Integrates a TARGETLINK or BLOCKSET set into a classic torneTec set.
     /// </summary>
     internal class TlTornetecClassicIntegrator : TornetecClassicIntegrator
     {
