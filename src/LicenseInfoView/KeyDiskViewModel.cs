@@ -180,13 +180,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         /// </summary>
         public static bool? UpdateSelectAllKeyDisks(KeyDiskViewModel kdvm, bool? oldValue, bool? newValue)
         {
-            var values = table.Select(row => row == kdvm ? newValue : row.IsSelected).ToList();
-            if (values.Count > 0 && values.All(v => v == true))
-            {
-                return true;
-            }
-
-            return values.Any(v => v == true) ? (bool?)null : false;
+            return RuntimeLicenseViewModel.SelectionState(table.Count(row => (row == kdvm ? newValue : row.IsSelected) == true), table.Count);
         }
 
         /// <summary>

@@ -204,9 +204,7 @@ namespace InstallationManager.Tests
             string set = Directory.CreateDirectory(Path.Combine(this.folder, "set")).FullName;
             File.WriteAllLines(Path.Combine(set, "license.dsp"), new[] { Early });
             TestData.StartSessionManager(this.folder, TestData.InstallationSet("Set", set, "TARGETLINK", new XElement("LicenseFile", Path.Combine(set, "license.dsp"))));
-            File.WriteAllLines(Path.Combine(this.folder, "renewal.dsp"), new[] { Late });
-            bool duplicate;
-            KeyDiskViewModel.Add(KeyStore.Instance.GetById(KeyStore.Instance.Add(Path.Combine(this.folder, "renewal.dsp"), out duplicate)));
+            this.AddShown(this.License("renewal.dsp", Late));
 
             Assert.True(RuntimeLicenseViewModel.RenewLicensesByKeyStore());
             Assert.Equal(new[] { Late }, File.ReadAllLines(Path.Combine(set, "license.dsp")));

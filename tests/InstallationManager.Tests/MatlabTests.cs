@@ -37,8 +37,7 @@ namespace InstallationManager.Tests
         {
             string root = MatlabRoot("9.5.0.944444", "R2018b");
             MatlabIntegrationManager mim = new MatlabIntegrationManager();
-            MatlabInstallationInfo row = new MatlabInstallationInfo(mim.CreateInstallService(root));
-            row.InitializeUIState();
+            MatlabInstallationInfo row = Row(root);
             mim.AddMatlabInstallationAndSave(row.InstallService.MatlabRootFullPath);
             Assert.Equal(new[] { root, "R2018b", "9.5.0.944444", "64 Bit", "Add" }, new[] { row.MatlabRootDirectory, row.Release, row.MatlabVersion, row.BitVersion, row.ActionText });
             Assert.True(row.IsActionEnabled);
