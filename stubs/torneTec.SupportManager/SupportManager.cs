@@ -106,9 +106,8 @@ namespace torneTec.SupportManager
                 }
             }
 
-            string messagePath = MailClient.Send("Support information " + this.ProductVersion, this.UserInformation.Description, archivePath);
-            displayMailError.DisplayError(string.Format("no mail program is connected; the message is in '{0}'.", messagePath));
-            return PrepareMailOption.CancelButton;
+            MailClient.Send("Support information " + this.ProductVersion, this.UserInformation.Description, archivePath);
+            return PrepareMailOption.Continue;
         }
 
         private static void WriteEntry(ZipArchive archive, string name, string text)
