@@ -389,9 +389,6 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsView
 
         private void buttonMatlabIntegration_Click(object sender, RoutedEventArgs e)
         {
-            // The template buttons act on the list box selection, not on the row that holds the
-            // clicked button. Clicking a button in another row therefore acts on whatever item is
-            // selected.
             MatlabInstallationInfo selectedMatlabInstallation = this.listBoxMatlabInstallations.SelectedItem as MatlabInstallationInfo;
             if (selectedMatlabInstallation == null)
             {
@@ -492,6 +489,12 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsView
         private void buttonRemoveIntegration_Click(object sender, RoutedEventArgs e)
         {
             this.HandleUserRequestToDeleteMatlabIntegrationEntry();
+        }
+
+        // Focus entering a row's button selects that row, so the buttons act on the row they sit in.
+        private void SelectCurrentItem(object sender, KeyboardFocusChangedEventArgs e)
+        {
+            ((ListBoxItem)sender).IsSelected = true;
         }
 
         private void listBoxMatlabInstallations_KeyUp(object sender, KeyEventArgs e)

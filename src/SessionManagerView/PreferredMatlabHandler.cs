@@ -94,8 +94,9 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                 foreach (MatlabIntegrationInfo info in ApplicationState.Instance.MatlabIntegrationInfos)
                 {
                     // Paths are compared case-insensitively; only the first matching integration
-                    // is flagged preferred.
-                    if (0 == string.Compare(tmppick.MatlabRootFullPath, info.MatlabRootDirectory, true))
+                    // of this set is flagged preferred.
+                    if (0 == string.Compare(tmppick.MatlabRootFullPath, info.MatlabRootDirectory, true)
+                        && 0 == string.Compare(rootDir, info.InstallationSet.RootDirectory, true))
                     {
                         info.IsPreferred = true;
                         break;

@@ -118,6 +118,31 @@ namespace InstallationManager.Tests
         }
 
         [Fact]
+        public void ARePickOfThePreferredMatlabFlagsOnlyTheRowOfItsOwnSet()
+        {
+            string folder = TestData.NewFolder();
+            string root = MatlabRoot("9.5", "R2018b");
+            var server = TestData.StartSessionManager(folder,
+                TestData.InstallationSet("RCP and HIL 7.3", Path.Combine(folder, "rcp"), "RCP_HIL", new XAttribute("Version", "7.3")),
+                TestData.InstallationSet("TargetLink", Path.Combine(folder, "tl"), "TARGETLINK"));
+            InstallationSetInfo set = new InstallationSetInfo(server.InstallationSets.First());
+            InstallationSetInfo other = new InstallationSetInfo(server.InstallationSets.Last());
+            ApplicationState.Instance.InstallationSetInfos.Add(set);
+            MatlabIntegrationManager mim = new MatlabIntegrationManager();
+            mim.MatlabIntegrationInfo.SetIntegrated(set.RootDirectory, root);
+            mim.MatlabIntegrationInfo.SetIntegrated(other.RootDirectory, root);
+            mim.MatlabIntegrationInfo.SaveChanges();
+
+            // The Installations tab showed the other set last, so its rows are the current ones.
+            MatlabIntegrationInfo otherRow = new MatlabIntegrationInfo(root, other, mim);
+            ApplicationState.Instance.MatlabIntegrationInfos.Add(otherRow);
+
+            new PreferredMatlabHandler().ReInitializePreferredMatlab();
+            Assert.Equal(root, mim.GetPreferredMatlabInstallation(set.RootDirectory));
+            Assert.False(otherRow.IsPreferred);
+        }
+
+        [Fact]
         public void TheValidatorResetsACorruptStoreButNotAnEmptyOne()
         {
             File.WriteAllText(StoreFile, "<Other/>");
