@@ -54,7 +54,13 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             get { return this.Key.CdVersion; }
         }
 
-        public string Product { get; private set; }
+        /// <summary>
+        /// Display name of the product that the key names, among the installation sets' products.
+        /// </summary>
+        public string Product
+        {
+            get { return RuntimeLicenseViewModel.ProductDisplayName(ApplicationState.Instance.SessionManager.InstallationSets, this.KeyName); }
+        }
 
         private KeyFileItem Key
         {

@@ -276,7 +276,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         {
             get
             {
-                return "TBD AlexM";
+                return RuntimeLicenseViewModel.ProductDisplayName(ApplicationState.Instance.SessionManager.InstallationSets, this.rli.Name);
             }
         }
 

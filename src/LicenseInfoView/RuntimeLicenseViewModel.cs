@@ -116,14 +116,23 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         /// </summary>
         public string Product
         {
-            get { return this.installationSet.Products.Where(p => String.Equals(p.UniqueName, this.Name, StringComparison.OrdinalIgnoreCase)).Select(p => p.DisplayName).FirstOrDefault(); }
+            get { return ProductDisplayName(new[] { this.installationSet }, this.Name); }
         }
 
         #endregion
 
         /// <summary>
+        /// Display name of the first product of the sets whose unique name is the given name.
+        /// </summary>
+        internal static string ProductDisplayName(IEnumerable<IInstallationSet> sets, string uniqueName)
+        {
+            return sets.SelectMany(s => s.Products).Where(p => String.Equals(p.UniqueName, uniqueName, StringComparison.OrdinalIgnoreCase)).Select(p => p.DisplayName).FirstOrDefault();
+        }
+
+        /// <summary>
         /// Fills the table with the entries of the sets' license files; a file that cannot be
-        /// read completely is left out, as saving it would drop its unread lines.
+        /// read completely is left out, as saving it would drop its unread lines. Sets that name
+        /// the same file share its one accessor.
         /// </summary>
         internal static bool ReadToCache(ISessionManager sessionManager)
         {
@@ -141,16 +150,23 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             table.Clear();
             RcpHilLicenseFileCloner.Instance.Clear();
             int parentId = 0;
+            Dictionary<string, RuntimeLicenseFileAccessor> accessors = new Dictionary<string, RuntimeLicenseFileAccessor>(StringComparer.OrdinalIgnoreCase);
             foreach (IInstallationSet set in sessionManager.InstallationSets)
             {
                 parentId++;
                 foreach (string path in OwnLicenseFiles(set))
                 {
-                    RuntimeLicenseFileAccessor accessor = new RuntimeLicenseFileAccessor();
-                    if (!Load(accessor, path))
+                    RuntimeLicenseFileAccessor accessor;
+                    if (!accessors.TryGetValue(Path.GetFullPath(path), out accessor))
                     {
-                        success = false;
-                        continue;
+                        accessor = new RuntimeLicenseFileAccessor();
+                        if (!Load(accessor, path))
+                        {
+                            success = false;
+                            continue;
+                        }
+
+                        accessors.Add(Path.GetFullPath(path), accessor);
                     }
 
                     foreach (RuntimeLicenseItem item in accessor.RuntimeLicenseItems)

@@ -1,5 +1,5 @@
 // Stands in for the DevExpress WPF grid: GridControl, TableView and GridColumn over WPF's DataGrid, with
-// grouping, sorting, an auto filter row and row handles (data rows from 0, group rows below 0).
+// grouping, sorting, an auto filter row, a column chooser and row handles (data rows from 0, group rows below 0).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -262,12 +262,19 @@ namespace DevExpress.Xpf.Grid
         public static readonly DependencyProperty ShowGroupPanelProperty = DependencyProperty.Register("ShowGroupPanel",
             typeof(bool), typeof(TableView), new PropertyMetadata(false, (d, e) => ((TableView)d).GroupPanel.Visibility = (bool)e.NewValue ? Visibility.Visible : Visibility.Collapsed));
 
+        public static readonly DependencyProperty IsColumnChooserVisibleProperty = DependencyProperty.Register("IsColumnChooserVisible",
+            typeof(bool), typeof(TableView), new PropertyMetadata(false, (d, e) => ((TableView)d).ShowColumnChooser()));
+
         internal readonly TextBlock GroupPanel = new TextBlock { Visibility = Visibility.Collapsed, Margin = new Thickness(4) };
+
+        internal readonly WrapPanel ColumnChooser = new WrapPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(4) };
 
         public TableView()
         {
             SetDock(GroupPanel, Dock.Top);
             Children.Insert(0, GroupPanel);
+            SetDock(ColumnChooser, Dock.Top);
+            Children.Insert(0, ColumnChooser);
             Grid.HeadersVisibility = DataGridHeadersVisibility.Column;
             AllowEditing = true;
 
@@ -296,6 +303,15 @@ namespace DevExpress.Xpf.Grid
         {
             get { return (bool)GetValue(ShowGroupPanelProperty); }
             set { SetValue(ShowGroupPanelProperty, value); }
+        }
+
+        /// <summary>
+        /// While true, the columns are listed above the grid, each with a check box that shows or hides it.
+        /// </summary>
+        public bool IsColumnChooserVisible
+        {
+            get { return (bool)GetValue(IsColumnChooserVisibleProperty); }
+            set { SetValue(IsColumnChooserVisibleProperty, value); }
         }
 
         public bool AllowEditing { get; set; }
@@ -367,6 +383,19 @@ namespace DevExpress.Xpf.Grid
         internal override void RaiseCellValue(bool changed, object oldValue, object value)
         {
             (changed ? CellValueChanged : CellValueChanging)?.Invoke(this, new CellValueChangedEventArgs(value, oldValue));
+        }
+
+        private void ShowColumnChooser()
+        {
+            ColumnChooser.Children.Clear();
+            foreach (ColumnBase column in IsColumnChooserVisible ? Owner?.Columns ?? Enumerable.Empty<ColumnBase>() : Enumerable.Empty<ColumnBase>())
+            {
+                CheckBox box = new CheckBox { Content = column.Header ?? column.FieldName, IsChecked = column.Visible, Margin = new Thickness(0, 0, 8, 0) };
+                box.Click += (s, e) => column.Visible = box.IsChecked == true;
+                ColumnChooser.Children.Add(box);
+            }
+
+            ColumnChooser.Visibility = IsColumnChooserVisible ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void ShowFilters()

@@ -211,6 +211,19 @@ namespace InstallationManager.Tests
         }
 
         [Fact]
+        public void KeysAndStoredLicensesShowTheProductThatASetHoldsUnderTheirName()
+        {
+            TestData.StartSessionManager(this.folder, TestData.InstallationSet("Set", this.folder, "TARGETLINK",
+                new XElement("Product", new XAttribute("UniqueName", "proda"), new XAttribute("DisplayName", "Product A"))));
+            this.AddShown(this.Key("a.ar", "7.2", 1410));
+            this.AddShown(this.License("license.dsp", Early, "ProdB:FULL,,x,info,#F100,8.0"));
+
+            KeyDiskViewModel.UpdateKeyDiskViewModel(true);
+            Assert.Equal("Product A", Assert.Single(InstallationKeyInfo.Table).Product);
+            Assert.Equal(new[] { "Product A", null }, RuntimeLicenseInfo.Table.OrderBy(info => info.Item.Name).Select(info => info.Product));
+        }
+
+        [Fact]
         public void TheKindFollowsTheExtensionOrTheContent()
         {
             Assert.Equal(FileKind.RuntimeFile, this.AddShown(this.License("licenses.txt", Early)).Kind);

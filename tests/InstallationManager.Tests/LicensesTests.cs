@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 using torneTec.SessionManagerGUI.FileAccessor;
 using torneTec.SessionManagerGUI.LicenseInfoView;
 using torneTec.SessionManagerGUI.Utils;
+using torneTec.SessionManagerGUI.Validator;
 using torneTec.SessionManagerInterfaces;
 using Xunit;
 using Rt = torneTec.SessionManagerGUI.LicenseInfoView.RuntimeLicenseViewModel;
@@ -157,6 +159,31 @@ namespace InstallationManager.Tests
             Assert.Equal(new[] { "ProdB:FULL,,x,info,#W1,VS7.2", "# ProdA:FULL,,x,info,#W1,VS7.2" }, this.Lines("A"));
             Rt.ActivateSelectedLicenses();
             Assert.Equal(new[] { "ProdA:FULL,,x,info,#W1,VS7.2", "ProdB:FULL,,x,info,#W1,VS7.2" }, this.Lines("A"));
+        }
+
+        [Fact]
+        public void AnEntryExcludedThroughOneOfTwoSetsSharingTheFileStaysExcludedWhenTheTabWritesTheFiles()
+        {
+            ISessionManager sm = TestData.StartSessionManager(this.folder, this.Set("A", "ProdA:FULL,,x,info,#W1,VS7.2", "ProdB:FULL,,x,info,#W1,VS7.2"),
+                TestData.InstallationSet("B", this.folder, "TARGETLINK", new XElement("LicenseFile", Path.Combine(this.folder, "A", "license.dsp"))));
+            Rt.ReadToCache(sm);
+            Assert.Equal(new[] { "A", "A", "B", "B" }, Rt.Table.Select(r => r.InstSetDisplayName));
+            Rt.Table[0].IsSelected = true;
+            Rt.DeActivateSelectedLicenses();
+
+            // The validator of the running program checks these sets; its Refresh stops at the
+            // administrator check off Windows, and its license flag is evaluated anew.
+            try
+            {
+                PreconditionValidator.Instance.Initialize(sm);
+            }
+            catch (PlatformNotSupportedException)
+            {
+            }
+
+            typeof(PreconditionValidator).GetField("canModifyRuntimeLicenseFiles", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(PreconditionValidator.Instance, null);
+            Rt.DumpToDisk();
+            Assert.Equal(new[] { "ProdB:FULL,,x,info,#W1,VS7.2", "# ProdA:FULL,,x,info,#W1,VS7.2" }, this.Lines("A"));
         }
 
         [Fact]
