@@ -156,8 +156,9 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                 parentId++;
                 foreach (string path in OwnLicenseFiles(set))
                 {
+                    string fullPath = Path.GetFullPath(path);
                     RuntimeLicenseFileAccessor accessor;
-                    if (!accessors.TryGetValue(Path.GetFullPath(path), out accessor))
+                    if (!accessors.TryGetValue(fullPath, out accessor))
                     {
                         accessor = new RuntimeLicenseFileAccessor();
                         if (!Load(accessor, path))
@@ -166,7 +167,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                             continue;
                         }
 
-                        accessors.Add(Path.GetFullPath(path), accessor);
+                        accessors.Add(fullPath, accessor);
                     }
 
                     foreach (RuntimeLicenseItem item in accessor.RuntimeLicenseItems)

@@ -388,11 +388,14 @@ namespace DevExpress.Xpf.Grid
         private void ShowColumnChooser()
         {
             ColumnChooser.Children.Clear();
-            foreach (ColumnBase column in IsColumnChooserVisible ? Owner?.Columns ?? Enumerable.Empty<ColumnBase>() : Enumerable.Empty<ColumnBase>())
+            if (IsColumnChooserVisible)
             {
-                CheckBox box = new CheckBox { Content = column.Header ?? column.FieldName, IsChecked = column.Visible, Margin = new Thickness(0, 0, 8, 0) };
-                box.Click += (s, e) => column.Visible = box.IsChecked == true;
-                ColumnChooser.Children.Add(box);
+                foreach (ColumnBase column in Owner?.Columns ?? Enumerable.Empty<ColumnBase>())
+                {
+                    CheckBox box = new CheckBox { Content = column.Header ?? column.FieldName, IsChecked = column.Visible, Margin = new Thickness(0, 0, 8, 0) };
+                    box.Click += (s, e) => column.Visible = box.IsChecked == true;
+                    ColumnChooser.Children.Add(box);
+                }
             }
 
             ColumnChooser.Visibility = IsColumnChooserVisible ? Visibility.Visible : Visibility.Collapsed;

@@ -11,9 +11,9 @@ namespace torneTec.SupportManager
     internal static class MailClient
     {
         /// <summary>
-        /// Writes the message as a .eml file beside the attachment and returns its path.
+        /// Writes the message as a .eml file beside the attachment.
         /// </summary>
-        internal static string Send(string subject, string body, string attachmentPath)
+        internal static void Send(string subject, string body, string attachmentPath)
         {
             string messagePath = Path.ChangeExtension(attachmentPath, ".eml");
             string name = Path.GetFileName(attachmentPath);
@@ -35,7 +35,6 @@ namespace torneTec.SupportManager
                 Convert.ToBase64String(File.ReadAllBytes(attachmentPath), Base64FormattingOptions.InsertLineBreaks),
                 "--part--",
                 string.Empty));
-            return messagePath;
         }
     }
 }
