@@ -354,9 +354,13 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsView
                 if (selectedMatlabInstallation.InstallService.CanRemoveDsMatlabHook)
                 {
                     // The hook is removed before the entry, so a removed entry never leaves a hook
-                    // behind. When removal is not allowed, the entry is kept and the user is told.
-                    selectedMatlabInstallation.InstallService.RemoveDsMatlabHook();
-                    this.PerformUserRequestToDeleteMatlabIntegrationEntry(selectedMatlabInstallation);
+                    // behind. When removal is not allowed or fails, the entry is kept and the user
+                    // is told.
+                    this.UninstallDSMatlabHook(selectedMatlabInstallation);
+                    if (!selectedMatlabInstallation.InstallService.IsDSMatlabHookInstalled)
+                    {
+                        this.PerformUserRequestToDeleteMatlabIntegrationEntry(selectedMatlabInstallation);
+                    }
                 }
                 else
                 {
@@ -620,6 +624,7 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsView
                         StartInfo = { FileName = nameOfFile, Arguments = arguments }
                     };
                     started = process.Start();
+                    process.Dispose();
                 }
             }
             catch (Exception ex)
