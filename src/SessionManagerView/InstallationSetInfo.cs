@@ -554,8 +554,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
         /// <returns>Yes if single type is active</returns>
         private string ActiveToText()
         {
-            // For Tl, Moc and TlBlockset this always reports "yes" and never checks the set's own
-            // IsActive or a pending reboot.
+            // For Tl, Moc and TlBlockset this never checks a pending reboot.
             switch (this.installationSet.Type)
             {
                 case InstallationSetKind.Tl:
@@ -586,8 +585,13 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
         /// <returns></returns>
         private string ActiveToTextForTlAndMoc()
         {
-            // This is the fallback when no active Classic set exists, no MATLAB is found or the
-            // query throws.
+            if (!this.installationSet.IsActive)
+            {
+                return "no";
+            }
+
+            // This is the fallback for an active set when no active Classic set exists, no MATLAB
+            // is found or the query throws.
             string val = "yes";
 
             torneTec.SessionManagerInterfaces.IInstallationSet matchingClassic = null;
@@ -737,6 +741,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                 {
                     this.isAnnotationReadOnly = value;
                     this.OnPropertyChanged("IsAnnotationReadOnly");
+                    this.OnPropertyChanged("IsAnnotationEnabled");
                 }
             }
         }

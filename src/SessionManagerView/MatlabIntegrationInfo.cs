@@ -17,7 +17,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
         private bool isCheckBoxEnabled;
         /// <summary>
         /// Null means not computed yet. IsPreferred computes it lazily on first read and caches the
-        /// result.
+        /// result; toggling the integration clears it.
         /// </summary>
         private bool? isPreferred = null;
         /// <summary>
@@ -73,9 +73,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             set
             {
                 this.isCheckBoxEnabled = value;
-                // This raises "IsCheckBoxEnabled", not the name of this property, so bindings to
-                // IsMatlabInstallationConnectable are not refreshed by it.
-                this.OnPropertyChanged("IsCheckBoxEnabled");
+                this.OnPropertyChanged("IsMatlabInstallationConnectable");
             }
         }
 
@@ -222,6 +220,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                 // warning-only one, so the UI re-reads the real state. An exception skips saving
                 // and is only logged.
                 this.MatlabIntegration.SaveChanges();
+                this.isPreferred = null;
                 this.OnPropertyChanged("IsChecked");
                 this.OnPropertyChanged("IsPreferred");
             }

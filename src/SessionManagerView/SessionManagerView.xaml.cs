@@ -944,8 +944,16 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                         // Triggers reload of Product Table in Products tab
                         ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionSessionManager(true);
 
+                        if (e2.Error != null)
+                        {
+                            string message = String.Format(torneTec.SessionManagerGUI.Properties.Resources.Msg_DeactivationInstSetFailed, instSet.DisplayName);
+                            MessageHandler.Instance.WriteExceptionToLog(message, e2.Error, false);
+                            this.NotifyUserActionCompleted(message);
+                            return;
+                        }
+
                         // Setting IsActive here corrects what the display shows once the action
-                        // ends; for RCP/HIL it also flips the other RCP/HIL sets.
+                        // ends.
                         this.UpdateIsActive(instSet, false);
 
                         this.NotifyUserActionCompleted(String.Format(torneTec.SessionManagerGUI.Properties.Resources.Msg_DeactivationInstSetCompleted, instSet.DisplayName));
@@ -1106,6 +1114,14 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                         // Triggers reload of Product Table in Products tab
                         ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionSessionManager(true);
 
+                        if (e2.Error != null)
+                        {
+                            MessageHandler.Instance.WriteExceptionToLog("Activation of Installation Set: '" + instSet.DisplayName + "' failed.",
+                                e2.Error, false);
+                            this.NotifyUserActionCompleted(String.Format(torneTec.SessionManagerGUI.Properties.Resources.Msg_ActivationInstSetFailed, instSet.DisplayName));
+                            return;
+                        }
+
                         this.UpdateIsActive(instSet, true);
 
                         // Runs after IsActive has been updated; it does nothing for sets whose
@@ -1138,7 +1154,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
         }
         /// <summary>
         /// Assumes at most one RCP/HIL set is active: activating one marks all other RCP/HIL sets
-        /// inactive, and deactivating one marks all the others active.
+        /// inactive, and deactivating one leaves the others as they are.
         /// </summary>
         private void UpdateIsActive(InstallationSetInfo instSet, bool isActive)
         {
@@ -1149,7 +1165,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                 {
                     if (found != instSet && found.IsRCPAndHIL)
                     {
-                        found.IsActive = !isActive;
+                        found.IsActive = found.IsActive && !isActive;
                     }
                 }
             }
@@ -1197,6 +1213,13 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                             // Triggers reload of Product Table in Products tab
                             ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionSessionManager(true);
 
+                            if (e2.Error != null)
+                            {
+                                MessageHandler.Instance.WriteExceptionToLog("Restoring factory settings of Installation Set: '" + instSet.DisplayName + "' failed.", e2.Error, false);
+                                this.NotifyUserActionCompleted("Restoring factory settings of installation set '" + instSet.DisplayName + "' failed. Please contact torneTec support.");
+                                return;
+                            }
+
                             string msg = "Factory settings of installation set '" + instSet.DisplayName + "' have been restored.";
                             this.NotifyUserActionCompleted(msg);
                         };
@@ -1239,6 +1262,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                     // Returns false both when a matching process already runs and when Start
                     // fails.
                     ret = p.Start();
+                    p.Dispose();
                 }
             }
             catch (Exception e)
@@ -1292,6 +1316,13 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                             this.StopProgressBar();
                             // Triggers reload of Product Table in Products tab
                             ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionSessionManager(true);
+
+                            if (e2.Error != null)
+                            {
+                                MessageHandler.Instance.WriteExceptionToLog("Removing the Installation Set: '" + instSet.DisplayName + "' failed.", e2.Error, false);
+                                this.NotifyUserActionCompleted("Removing the installation set '" + instSet.DisplayName + "' failed. Please contact torneTec support.");
+                                return;
+                            }
 
                             this.ClearCurrentInstallationSet(instSet);
 

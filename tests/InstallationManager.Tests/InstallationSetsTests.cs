@@ -82,8 +82,10 @@ namespace InstallationManager.Tests
             release.InstallationSet.Deactivate();
             Assert.False(Reload("Release").IsActive);
 
+            Assert.Equal("yes", infos[2].Active);
             infos[2].InstallationSet.RestoreToFactorySettings();
             Assert.False(Reload("TL").IsActive);
+            Assert.Equal("no", infos[2].Active);
 
             Assert.True(infos[2].CanRemove);
             infos[2].Remove();

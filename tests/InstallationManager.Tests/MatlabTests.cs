@@ -92,6 +92,10 @@ namespace InstallationManager.Tests
             MatlabIntegrationInfo first = ApplicationState.Instance.MatlabIntegrationInfos[0];
             MatlabIntegrationInfo second = ApplicationState.Instance.MatlabIntegrationInfos[1];
             Assert.Equal("R2018b (64 Bit)", first.Release);
+            string changed = null;
+            first.PropertyChanged += (sender, e) => changed = e.PropertyName;
+            first.IsMatlabInstallationConnectable = true;
+            Assert.Equal(nameof(first.IsMatlabInstallationConnectable), changed);
             Assert.False(first.IsChecked);
             Assert.True(new MatlabIntegrationInfo(r2018b, classic, mim).IsChecked);
             Assert.False(new MatlabIntegrationInfo(r2021a, classic, mim).IsChecked);
