@@ -115,7 +115,14 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         {
                             StopProgressBar();
                             ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                            NotifyUserActionCompleted("Adding file(s) to Keystore completed.");
+                            if (WorkerFailed(b, "Adding file(s) to Keystore failed."))
+                            {
+                                NotifyUserActionCompleted("Adding file(s) to Keystore failed.");
+                            }
+                            else
+                            {
+                                NotifyUserActionCompleted("Adding file(s) to Keystore completed.");
+                            }
                             // The tree is refreshed only after all files are in, not once per
                             // file.
                             this.treeListControlKeyDisk.RefreshData();
@@ -166,6 +173,18 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         private void NotifyUserActionCompleted(string msg)
         {
             MessageHandler.Instance.WriteToLogAndDisplay(msg, Properties.Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Information, false);
+        }
+
+        /// <summary>
+        /// Returns true when the worker threw, and then logs the exception under the failure text.
+        /// </summary>
+        private static bool WorkerFailed(RunWorkerCompletedEventArgs b, string failure)
+        {
+            if (b.Error != null)
+            {
+                MessageHandler.Instance.WriteExceptionToLog(failure, b.Error, true);
+            }
+            return b.Error != null;
         }
 
         /// <summary>
@@ -239,17 +258,26 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             {
                 try
                 {
+                    bool success = true;
+
                     DoWorkAsyncronously((object a, DoWorkEventArgs b) =>
                         {
                             MessageHandler.Instance.WriteToLog(String.Format("Exporting keystore to '{0}'", fileDialog.FileName), false);
-                            KeyStore.Instance.Export(fileDialog.FileName);
+                            success = KeyStore.Instance.Export(fileDialog.FileName);
                         },
                         "Exporting Keystore...",
                         (object a, RunWorkerCompletedEventArgs b) =>
                         {
                             StopProgressBar();
                             ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                            NotifyUserActionCompleted("Exporting Keystore completed.");
+                            if (!WorkerFailed(b, "Exporting Keystore failed.") && success)
+                            {
+                                NotifyUserActionCompleted("Exporting Keystore completed.");
+                            }
+                            else
+                            {
+                                NotifyUserActionCompleted("Exporting Keystore failed.");
+                            }
                         }
                     );
                 }
@@ -330,7 +358,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
                             StopProgressBar();
                             ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                            if (success)
+                            if (!WorkerFailed(b, "Importing Keystore failed.") && success)
                             {
                                 NotifyUserActionCompleted("Importing Keystore completed.");
                             }
@@ -473,7 +501,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         {
                             StopProgressBar();
                             ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                            if (success)
+                            if (!WorkerFailed(b, "Merging license files failed.") && success)
                             {
                                 NotifyUserActionCompleted("Merging license files completed.");
                             }
@@ -606,8 +634,8 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         {
             try
             {
-                // Nothing in the worker changes this flag, so the refresh always reports completed
-                // unless starting the worker throws.
+                // Nothing in the worker changes this flag, so the refresh reports completed unless
+                // the worker or starting it throws.
                 bool success = true;
 
                 DoWorkAsyncronously(
@@ -624,7 +652,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         RuntimeLicenseViewModel.RefreshAvailableDongles();
                         StopProgressBar();
                         ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                        if (success)
+                        if (!WorkerFailed(b, "Refreshing available licenses failed.") && success)
                         {
                             NotifyUserActionCompleted("Refreshing available licenses completed.");
                         }
@@ -1516,13 +1544,13 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         /// <param name="newValue">Desired value of selected parameter.</param>
         private void SelectFilteredLicenses(bool newValue)
         {
-            List<int> filteredHandles = GetFilteredDataRowHandles(this.gridControlRuntimeLicenses);
+            List<int> filteredHandles = GetDataRowHandles(this.gridControlRuntimeLicenses);
 
             foreach (int handle in filteredHandles)
             {
                 object row = this.gridControlRuntimeLicenses.GetRow(handle);
                 RuntimeLicenseViewModel rlvm = row as RuntimeLicenseViewModel;
-                // GetFilteredDataRowHandles never returns group rows, so every handle here maps to
+                // GetDataRowHandles never returns group rows, so every handle here maps to
                 // a RuntimeLicenseViewModel row.
                 rlvm.IsSelected = newValue;
             }
@@ -1893,7 +1921,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                             RuntimeLicenseViewModel.TriggerUIUpdates();
                             StopProgressBar();
                             ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                            if (success)
+                            if (!WorkerFailed(b, "Renewing licenses by file failed.") && success)
                             {
                                 NotifyUserActionCompleted("Renewing licenses completed.");
                             }
@@ -1935,7 +1963,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         RuntimeLicenseViewModel.TriggerUIUpdates();
                         StopProgressBar();
                         ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                        if (success)
+                        if (!WorkerFailed(b, "Renewing licenses by keystore failed.") && success)
                         {
                             NotifyUserActionCompleted("Renewing licenses completed.");
                         }
@@ -2013,7 +2041,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         RuntimeLicenseViewModel.TriggerUIUpdates();
                         StopProgressBar();
                         ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                        if (success)
+                        if (!WorkerFailed(b, "Renewing/Adding licenses failed.") && success)
                         {
                             NotifyUserActionCompleted("Renewing/Adding licenses completed.");
                         }

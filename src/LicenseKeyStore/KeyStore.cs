@@ -131,6 +131,12 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
                         },
                         (a, b) =>
                         {
+                            if (b.Error != null)
+                            {
+                                MessageHandler.Instance.WriteExceptionToLog("Reading keystore to cache threw.", b.Error);
+                                success = false;
+                            }
+
                             // Set from the completion handler, so the view models are already
                             // filled when Initialized becomes true.
                             this.Initialized = success;
@@ -166,6 +172,12 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
                             },
                         (a, b) =>
                             {
+                                if (b.Error != null)
+                                {
+                                    MessageHandler.Instance.WriteExceptionToLog("Reading license files to cache threw.", b.Error);
+                                    success = false;
+                                }
+
                                 if (success)
                                 {
                                     MessageHandler.Instance.WriteToLog(string.Format("Finished reading license files to cache."));
@@ -197,6 +209,12 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
                             },
                             (a, b) =>
                             {
+                                if (b.Error != null)
+                                {
+                                    MessageHandler.Instance.WriteExceptionToLog("Reading network license files to cache threw.", b.Error);
+                                    success = false;
+                                }
+
                                 if (success)
                                 {
                                     MessageHandler.Instance.WriteToLog(string.Format("Finished reading license files to cache."));
@@ -410,6 +428,7 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
                     MessageBoxImage.Hand,
                     true);
                 bRet = false;
+                File.Delete(temppath);
             }
 
             return bRet;

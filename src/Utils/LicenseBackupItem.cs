@@ -170,8 +170,8 @@ namespace torneTec.SessionManagerGUI.Utils
             }
             
             XElement licenseBackup = new XElement("LicenseConfigurationBackup");
-            licenseBackup.SetAttributeValue("UserAnnotation", this.Annotation);
-            licenseBackup.SetAttributeValue("ToolAnnotation", this.ToolAnnotation);
+            licenseBackup.SetAttributeValue("UserAnnotation", this.Annotation ?? String.Empty);
+            licenseBackup.SetAttributeValue("ToolAnnotation", this.ToolAnnotation ?? String.Empty);
             if (this.AnnotationFolder != null)
             {
                 licenseBackup.Save(this.AnnotationFolder.FullName + @"\LicenseConfigurationBackup.xml");

@@ -117,13 +117,14 @@ namespace torneTec.SessionManagerGUI.Utils
         }
 
         /// <summary>
-        /// Copies each license file back from the backup folder matching the time stamp.
+        /// Copies each license file back from the backup folder matching the time stamp; returns
+        /// false when a file could not be restored.
         /// </summary>
         public bool Restore(DateTime timeStamp)
         {
             ISessionManager sessionManager = ApplicationState.Instance.SessionManager;
             String restorePath = LicenseBackupItem.DateTimeToTimeStamp(timeStamp);
-
+            Boolean bIsSuccess = true;
 
             foreach (IInstallationSet set in sessionManager.InstallationSets)
             {
@@ -152,22 +153,32 @@ namespace torneTec.SessionManagerGUI.Utils
                                     SystemService.AddModifyRightForEveryone(sessionFileInfo);
                                 }
                                 else
+                                {
                                     MessageHandler.Instance.WriteToLog(String.Format("Could not restore (license.dsp): '{0}''{1}'", set.DisplayName, fileName), true);
+                                    bIsSuccess = false;
+                                }
                             }
                             else
+                            {
                                 MessageHandler.Instance.WriteToLog(String.Format("Could not restore: '{0}''{1}''{2}'", set.DisplayName, fileName, restorePath), true);
+                                bIsSuccess = false;
+                            }
                         }
                         else
+                        {
                             MessageHandler.Instance.WriteToLog(String.Format("Could not restore (LicBackup): '{0}''{1}'", set.DisplayName, fileName), true);
+                            bIsSuccess = false;
+                        }
                     }
                     catch (Exception ex)
                     {
                         MessageHandler.Instance.WriteExceptionToLog(String.Format("Failed to restore file: '{0}'", fileName), ex, true);
+                        bIsSuccess = false;
                     }
                 }
             }
 
-            return true;
+            return bIsSuccess;
         }
 
         /// <summary>

@@ -221,6 +221,13 @@ namespace InstallationManager.Tests
             Assert.False(Directory.Exists(Path.Combine(this.folder, "A", "LicBackup", backup.UniqueName)));
             Rt.RefreshForRestore();
             Assert.Equal(new[] { "ProdA", "ProdE" }, Rt.Table.Select(r => r.Name));
+
+            // A backup whose user annotation was never set is read back with an empty one.
+            LicenseBackupItem unannotated = new LicenseBackupItem(DateTime.Now) { ToolAnnotation = "tool" };
+            DirectoryInfo annotationFolder = Directory.CreateDirectory(Path.Combine(this.folder, "annotation"));
+            unannotated.WriteAnnotation(annotationFolder);
+            unannotated.ReadAnnotation(annotationFolder);
+            Assert.Equal(new[] { "", "tool" }, new[] { unannotated.Annotation, unannotated.ToolAnnotation });
         }
 
         [Fact]
