@@ -51,7 +51,7 @@ namespace InstallationManager
                 // not the tool's exit code.
                 Process process = Process.Start(startInfo);
             }
-            catch (System.IO.FileNotFoundException)
+            catch (Exception ex) when (ex is System.IO.FileNotFoundException || ex is System.ComponentModel.Win32Exception { NativeErrorCode: 2 or 3 })
             {
                 MessageBox.Show("torneTec InstallationManager not found!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 1;

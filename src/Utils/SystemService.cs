@@ -176,6 +176,9 @@ namespace torneTec.SessionManagerGUI.Utils
         [System.Runtime.InteropServices.DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
         internal static extern bool ExitWindowsEx(int flg, int rea);
 
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        internal static extern bool CloseHandle(IntPtr handle);
+
         internal static int EWX_LOGOFF = 0x00000000;
         internal static int EWX_SHUTDOWN = 0x00000001;
         internal static int EWX_REBOOT = 0x00000002;
@@ -216,6 +219,7 @@ namespace torneTec.SessionManagerGUI.Utils
             tkp.Attr = SE_PRIVILEGE_ENABLED;
             LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, ref tkp.Luid);
             AdjustTokenPrivileges(htok, false, ref tkp, 0, IntPtr.Zero, IntPtr.Zero);
+            CloseHandle(htok);
             ExitWindowsEx(flg, 0);
         }
 

@@ -334,9 +334,11 @@ namespace torneTec.SessionManagerGUI.Validator
             {
                 if (!hasUserAdminRights.HasValue)
                 {
-                    WindowsIdentity identity = WindowsIdentity.GetCurrent();
-                    WindowsPrincipal principal = new WindowsPrincipal(identity);
-                    hasUserAdminRights = principal.IsInRole(WindowsBuiltInRole.Administrator);
+                    using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                    {
+                        WindowsPrincipal principal = new WindowsPrincipal(identity);
+                        hasUserAdminRights = principal.IsInRole(WindowsBuiltInRole.Administrator);
+                    }
                 }
                 return hasUserAdminRights.Value;
             }
