@@ -1567,28 +1567,9 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         }
 
         /// <summary>
-        /// This walks visible indices only, so it returns the data rows that pass the current
-        /// filter and are actually shown. Group rows are skipped, and rows inside collapsed groups
-        /// are not visible rows, so they are not returned either.
-        /// </summary>
-        private static List<int> GetFilteredDataRowHandles(DevExpress.Xpf.Grid.GridControl grid)
-        {
-            List<int> filteredHandles = new List<int>();
-            for (int visibleIndex = 0; visibleIndex < grid.VisibleRowCount; visibleIndex++)
-            {
-                int rowHandle = grid.GetRowHandleByVisibleIndex(visibleIndex);
-                if (!grid.IsGroupRowHandle(rowHandle))
-                {
-                    filteredHandles.Add(rowHandle);
-                }
-            }
-            return filteredHandles;
-        }
-
-        /// <summary>
-        /// Unlike the filtered variant, this also collects rows hidden inside collapsed groups by
-        /// descending into them. Rows of expanded groups are already counted as visible rows, so
-        /// they are not added twice.
+        /// Returns the data rows that pass the current filter, including rows hidden inside
+        /// collapsed groups by descending into them. Rows of expanded groups are already counted
+        /// as visible rows, so they are not added twice.
         /// </summary>
         private static List<int> GetDataRowHandles(DevExpress.Xpf.Grid.GridControl grid)
         {
