@@ -57,9 +57,9 @@ namespace torneTec.SessionManagerGUI.FileAccessor
                                    // A Release element missing any of these attributes makes
                                    // .Value throw. That happens in the foreach below, outside the
                                    // try.
-                                   CDBuildNumber = (string)tag.Attribute("CDBuildNo").Value,
-                                   CDVersion = (string)tag.Attribute("CDVersion").Value,
-                                   Name = (string)tag.Attribute("CDName").Value
+                                   CDBuildNumber = tag.Attribute("CDBuildNo").Value,
+                                   CDVersion = tag.Attribute("CDVersion").Value,
+                                   Name = tag.Attribute("CDName").Value
                                };
 
             // The query runs lazily, only while this loop enumerates it.
