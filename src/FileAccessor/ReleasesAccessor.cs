@@ -87,12 +87,12 @@ namespace torneTec.SessionManagerGUI.FileAccessor
         /// An unknown build number returns an empty string. If several entries share a version, the
         /// last one wins.
         /// </summary>
-        internal string GetReleaseByCDBuildNumberAndVersion(string cdBuildVersion, string cdVersion)
+        internal string GetReleaseByCDBuildNumberAndVersion(string cdBuildNumber, string cdVersion)
         {
             string release = string.Empty;
-            if (!string.IsNullOrWhiteSpace(cdBuildVersion) && this.map.ContainsKey(cdBuildVersion))
+            if (!string.IsNullOrWhiteSpace(cdBuildNumber) && this.map.ContainsKey(cdBuildNumber))
             {
-                var items = this.map[cdBuildVersion];
+                var items = this.map[cdBuildNumber];
                 foreach (var item in items)
                 {
                     if (item.CDVersion == cdVersion)
@@ -104,7 +104,7 @@ namespace torneTec.SessionManagerGUI.FileAccessor
 
             // Build "0" or version "no CD" always yields an empty string, even when the map holds
             // a name for it.
-            if (cdBuildVersion == "0" || cdVersion == "no CD")
+            if (cdBuildNumber == "0" || cdVersion == "no CD")
             {
                 release = string.Empty;
             }
