@@ -543,9 +543,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                     KeyDiskViewModel.InvertSelected(kdvm);
                     // After inverting, a root whose IsSelected is null is skipped, so its merged
                     // entries stay as they were.
-                    var child = kdvm.IsSelected;
-
-                    if (child != null)
+                    if (kdvm.IsSelected != null)
                     {
                         bool val = (bool)kdvm.IsSelected;
                         HandleAccordingFileType(kdvm, val);
