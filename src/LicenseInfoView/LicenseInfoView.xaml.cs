@@ -1170,9 +1170,8 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                 // incrementally.
                 bool? newValue = e.Value as bool?;
                 bool? oldValue = e.OldValue as bool?;
-                bool? child = e.Value as bool?;
 
-                UpdateSelectionState(kdvm, newValue, oldValue, child);
+                UpdateSelectionState(kdvm, newValue, oldValue, newValue);
             }
         }
 
