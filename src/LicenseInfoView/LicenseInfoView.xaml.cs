@@ -178,13 +178,13 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         /// <summary>
         /// Returns true when the worker threw, and then logs the exception under the failure text.
         /// </summary>
-        private static bool WorkerFailed(RunWorkerCompletedEventArgs b, string failure)
+        private static bool WorkerFailed(RunWorkerCompletedEventArgs e, string failure)
         {
-            if (b.Error != null)
+            if (e.Error != null)
             {
-                MessageHandler.Instance.WriteExceptionToLog(failure, b.Error, true);
+                MessageHandler.Instance.WriteExceptionToLog(failure, e.Error, true);
             }
-            return b.Error != null;
+            return e.Error != null;
         }
 
         /// <summary>
