@@ -65,8 +65,7 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
         {
             get
             {
-                var items = new List<KeyStoreItem>(KeyStoreItems.Values);
-                return items;
+                return new List<KeyStoreItem>(KeyStoreItems.Values);
             }
         }
 
@@ -118,8 +117,7 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
                         {
                             if (ReadKeystoreToCache())
                             {
-                                var content = KeyStore.Instance.Items;
-                                foreach (var item in content)
+                                foreach (var item in KeyStore.Instance.Items)
                                 {
                                     KeyDiskViewModel.Add(item);
                                 }
@@ -152,8 +150,7 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
                 }
                 catch (Exception ex)
                 {
-                    string errorMessage = "Failed reading keystore to cache.";
-                    MessageHandler.Instance.WriteExceptionToLog(errorMessage, ex);
+                    MessageHandler.Instance.WriteExceptionToLog("Failed reading keystore to cache.", ex);
                 }
             }
 
@@ -190,8 +187,7 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
                 }
                 catch (Exception ex)
                 {
-                    string errorMessage = "Failed reading license files to cache.";
-                    MessageHandler.Instance.WriteExceptionToLog(errorMessage, ex);
+                    MessageHandler.Instance.WriteExceptionToLog("Failed reading license files to cache.", ex);
                 }
 
                 if (result)
@@ -227,8 +223,7 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
                     }
                     catch (Exception ex)
                     {
-                        string errorMessage = "Failed reading license files to cache.";
-                        MessageHandler.Instance.WriteExceptionToLog(errorMessage, ex);
+                        MessageHandler.Instance.WriteExceptionToLog("Failed reading license files to cache.", ex);
                     }
                 }
             }
