@@ -338,8 +338,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                             // itself succeeded.
                             if (KeyStore.Instance.ReadKeystoreToCache())
                             {
-                                IList<KeyStoreItem> list = KeyStore.Instance.Items;
-                                foreach (var item in list)
+                                foreach (var item in KeyStore.Instance.Items)
                                 {
                                     KeyDiskViewModel.Add(item);
                                 }
