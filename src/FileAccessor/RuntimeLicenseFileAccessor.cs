@@ -194,8 +194,7 @@ namespace torneTec.SessionManagerGUI.FileAccessor
             {
                 // Returns a copy, so callers can iterate or edit the list without changing the
                 // accessor's entries.
-                List<RuntimeLicenseItem> result = new List<RuntimeLicenseItem>(items);
-                return result;
+                return new List<RuntimeLicenseItem>(items);
             }
         }
 
