@@ -87,12 +87,10 @@ namespace torneTec.SessionManagerGUI.Utils
         /// </summary>
         internal static DateTime? TimeStampToDateTime(String timeStamp)
         {
-            
-            CultureInfo ci = CultureInfo.InvariantCulture;
             DateTime? readDate = null;
             try
             {
-                readDate = DateTime.ParseExact(timeStamp, "yyyy-MM-dd hh-mm-ss-tt", ci);
+                readDate = DateTime.ParseExact(timeStamp, "yyyy-MM-dd hh-mm-ss-tt", CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {
