@@ -35,12 +35,12 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         /// Only the first target registered for a source is kept; returns true only when the pair
         /// was newly added.
         /// </summary>
-        internal bool DemandClone(string location1, string location2)
+        internal bool DemandClone(string sourcePath, string targetPath)
         {
             bool bRequired = false;
-            if (!rcpHilLicFileClone.ContainsKey(location1))
+            if (!rcpHilLicFileClone.ContainsKey(sourcePath))
             {
-                rcpHilLicFileClone[location1] = location2;
+                rcpHilLicFileClone[sourcePath] = targetPath;
                 bRequired = true;
             }
 
