@@ -14,10 +14,10 @@ namespace torneTec.SessionManagerGUI.LicenseBorrowing
         public LicBorrowingConfiguration(DirectoryInfo configFolder)
         {
             this.configFolder = configFolder;
-            Initialze();
+            Initialize();
         }
 
-        private void Initialze()
+        private void Initialize()
         {
             try
             {
