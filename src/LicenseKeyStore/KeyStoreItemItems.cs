@@ -212,20 +212,20 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
         /// </summary>
         public static KeyStoreItemItems LoadFromFile(string fileName)
         {
-            FileStream fileStstream = null;
+            FileStream fileStream = null;
             StreamReader streamReader = null;
             try
             {
-                fileStstream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-                streamReader = new StreamReader(fileStstream);
+                fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
+                streamReader = new StreamReader(fileStream);
                 string xml = streamReader.ReadToEnd();
                 streamReader.Close();
-                fileStstream.Close();
+                fileStream.Close();
                 return Deserialize(xml);
             }
             finally
             {
-                if (fileStstream != null) fileStstream.Dispose();
+                if (fileStream != null) fileStream.Dispose();
                 if (streamReader != null) streamReader.Dispose();
             }
         }
