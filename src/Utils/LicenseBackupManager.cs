@@ -64,10 +64,10 @@ namespace torneTec.SessionManagerGUI.Utils
                     try
                     {
                         FileInfo sessFileInfo = new FileInfo(fileName);
-                        DirectoryInfo paDir = sessFileInfo.Directory;
+                        DirectoryInfo sessionDir = sessFileInfo.Directory;
                         // CreateSubdirectory returns the existing folder if present, so repeated
                         // backups share one LicBackup root.
-                        DirectoryInfo licBackupRoot = paDir.CreateSubdirectory("LicBackup");
+                        DirectoryInfo licBackupRoot = sessionDir.CreateSubdirectory("LicBackup");
 
                         SystemService.AddModifyRightForEveryone(licBackupRoot);
 
