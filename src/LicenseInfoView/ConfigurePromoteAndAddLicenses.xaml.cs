@@ -55,7 +55,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
             // The caption is rebuilt in code because its text depends on whether the key store or
             // a file is used.
-            richTextBoxLicenseBaselineCaption.Document.Blocks.Clear();
+            richTextBoxCaption.Document.Blocks.Clear();
             Paragraph captionBase;
             if (this.useKeyStore)
             {
@@ -69,7 +69,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             captionBase.Background = SystemColors.InfoBrush;
             captionBase.FontFamily = new FontFamily("Segoe UI");
             captionBase.Padding = new Thickness(0.0);
-            richTextBoxLicenseBaselineCaption.Document.Blocks.Add(captionBase);
+            richTextBoxCaption.Document.Blocks.Add(captionBase);
 
             // Set last so Checked handlers raised while the XAML sets IsChecked="True" do nothing
             // before the controls exist; the Loaded handler then applies the initial state.
