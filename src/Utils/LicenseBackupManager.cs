@@ -54,7 +54,7 @@ namespace torneTec.SessionManagerGUI.Utils
         {
             ISessionManager sessionManager = ApplicationState.Instance.SessionManager;
             LicenseBackupItem backup;
-            String resultUniqueName = CreateAndAddBaseLineName(userAnnotation, toolAnnotation, out backup);
+            String resultTimeStamp = CreateAndAddBaseLineName(userAnnotation, toolAnnotation, out backup);
             Boolean bIsSuccess = true;
             String path = backup.UniqueName;
             foreach (IInstallationSet set in sessionManager.InstallationSets)
@@ -96,8 +96,8 @@ namespace torneTec.SessionManagerGUI.Utils
             }
 
             if (!bIsSuccess)
-                resultUniqueName = String.Empty;
-            return resultUniqueName;
+                resultTimeStamp = String.Empty;
+            return resultTimeStamp;
         }
 
         /// <summary>
