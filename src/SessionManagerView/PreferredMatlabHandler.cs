@@ -25,8 +25,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
         /// </summary>
         internal void ReInitializePreferredMatlab()
         {
-            IList<InstallationSetInfo> rootDirs = ApplicationState.Instance.InstallationSetInfos;
-            foreach (InstallationSetInfo setInfo in rootDirs)
+            foreach (InstallationSetInfo setInfo in ApplicationState.Instance.InstallationSetInfos)
             {
                 if (setInfo.HasPreferredMatlab)
                 {
