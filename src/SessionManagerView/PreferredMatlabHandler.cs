@@ -29,17 +29,17 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             {
                 if (setInfo.HasPreferredMatlab)
                 {
-                    string matlabShortPath = mim.GetPreferredMatlabInstallation(setInfo.RootDirectory);
-                    if (string.IsNullOrEmpty(matlabShortPath))
+                    string preferredMatlabRoot = mim.GetPreferredMatlabInstallation(setInfo.RootDirectory);
+                    if (string.IsNullOrEmpty(preferredMatlabRoot))
                     {
                         SetNewPreferredMatlabInstallation(setInfo);
                     }
                     else
                     {
-                        IInstallService installService = mim.CreateInstallService(matlabShortPath);
+                        IInstallService installService = mim.CreateInstallService(preferredMatlabRoot);
                         if (!installService.VerifyMatlabInstallation())
                         {
-                            mim.ClearIntegratedAndSave(setInfo.RootDirectory, matlabShortPath);
+                            mim.ClearIntegratedAndSave(setInfo.RootDirectory, preferredMatlabRoot);
                             SetNewPreferredMatlabInstallation(setInfo);
                         }
                     }
