@@ -164,8 +164,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             {
                 if (isChecked.HasValue)
                 {
-                    var checkedValue = this.isChecked.Value;
-                    if (checkedValue != value)
+                    if (this.isChecked.Value != value)
                     {
                         this.SetIsChecked(value);
                     }
