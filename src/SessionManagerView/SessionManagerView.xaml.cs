@@ -145,7 +145,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             PreconditionValidator.Instance.Refresh();
             this.root2InstallationSet.Clear();
 
-            bool isRoot = PreconditionValidator.Instance.HasUserAdminRights;
+            bool isAdmin = PreconditionValidator.Instance.HasUserAdminRights;
             bool isSystemReboot = PreconditionValidator.Instance.IsSystemRebootRequired;
 
             foreach (IInstallationSet instSet in this.SessionManager.InstallationSets)
@@ -167,7 +167,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 
                 // Without admin rights, or while a reboot is pending, every action button is
                 // disabled.
-                if (!isRoot || isSystemReboot)
+                if (!isAdmin || isSystemReboot)
                 {
                     instSetInfo.SetButtonState(false, false, false, false);
                 }
@@ -987,7 +987,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 
             PreconditionValidator.Instance.Refresh();
 
-            bool isRoot = PreconditionValidator.Instance.HasUserAdminRights;
+            bool isAdmin = PreconditionValidator.Instance.HasUserAdminRights;
             bool isSystemReboot = PreconditionValidator.Instance.IsSystemRebootRequired;
 
             foreach (InstallationSetInfo instSetInfo in this.InstallationSetInfos)
@@ -995,7 +995,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                 this.root2InstallationSet[instSetInfo.RootDirectory] = instSetInfo.InstallationSet;
                 instSetInfo.IsActive = instSetInfo.InstallationSet.IsActive;
 
-                if (!isRoot || isSystemReboot)
+                if (!isAdmin || isSystemReboot)
                 {
                     instSetInfo.SetButtonState(false, false, false, false);
                 }
