@@ -230,18 +230,18 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
         /// <param name="e"></param>
         private void listBoxInstallationSets_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ListBox selectionChanged = sender as ListBox;
-            if (selectionChanged == null)
+            ListBox listBox = sender as ListBox;
+            if (listBox == null)
             {
                 return;
             }
 
-            ReInitView(selectionChanged);
+            ReInitView(listBox);
         }
         /// <summary>
         /// Called from SelectionChanged and from Update; it rebuilds all tabs for the selected set.
         /// </summary>
-        private void ReInitView(ListBox selectionChanged)
+        private void ReInitView(ListBox listBox)
         {
             if (!this.initializeComponentPerformed)
             {
@@ -253,7 +253,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             // tab shows the stored choice.
             prefMatlabHandler.ReInitializePreferredMatlab();
 
-            InstallationSetInfo instSet = selectionChanged.SelectedItem as InstallationSetInfo;
+            InstallationSetInfo instSet = listBox.SelectedItem as InstallationSetInfo;
             if (instSet != null)
             {
                 // Assemble information that is particular to the current installation set (license files, MATLAB integration, products)
