@@ -152,7 +152,7 @@ namespace torneTec.Common.Matlab
 
         public void SetIntegrated(string installationSetRoot, string matlabRoot)
         {
-            this.Change(store => Add(Set(store, installationSetRoot), matlabRoot));
+            this.Change(store => Add(FindOrAddSet(store, installationSetRoot), matlabRoot));
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace torneTec.Common.Matlab
 
         public void SetPreferredMatlabInstallation(string installationSetRoot, string matlabRoot)
         {
-            this.Change(store => Set(store, installationSetRoot).SetAttributeValue(PreferredName, matlabRoot));
+            this.Change(store => FindOrAddSet(store, installationSetRoot).SetAttributeValue(PreferredName, matlabRoot));
         }
 
         public bool IsPreferredMatlabInstallation(string installationSetRoot, string matlabRoot)
@@ -222,7 +222,7 @@ namespace torneTec.Common.Matlab
             }
         }
 
-        private static XElement Set(XElement store, string installationSetRoot)
+        private static XElement FindOrAddSet(XElement store, string installationSetRoot)
         {
             XElement set = Find(store, SetName, installationSetRoot);
             if (set == null)
