@@ -110,9 +110,9 @@ namespace torneTec.Common.Matlab
             return Roots(this.store).Where(root =>
             {
                 InstallService service = new InstallService(root);
-                bool architecture = architectures == 0 || service.InvalidMatlabInstallationReason.Length > 0
+                bool passesArchitectureFilter = architectures == 0 || service.InvalidMatlabInstallationReason.Length > 0
                     || architectures.HasFlag(service.IsNative64Bit ? MatlabPlatformFilter.Architecture64Bit : MatlabPlatformFilter.Architecture32Bit);
-                return architecture && (!filter.HasFlag(MatlabPlatformFilter.ExistingDSMatlabHook) || service.IsDSMatlabHookInstalled);
+                return passesArchitectureFilter && (!filter.HasFlag(MatlabPlatformFilter.ExistingDSMatlabHook) || service.IsDSMatlabHookInstalled);
             }).ToList();
         }
 
