@@ -76,7 +76,7 @@ namespace SessionManagerGUI
         SupportWizardView supportWizardView;
         HelpView helpView;
 
-        void Window1_Loaded(object sender, RoutedEventArgs e)
+        void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             if (ApplicationState.Instance.IsSingletonApp)
             {
@@ -307,7 +307,7 @@ namespace SessionManagerGUI
 
             // Subscribed after CreateViews so the hook and restriction warning see fully built
             // views; Window_Loaded from XAML is a separate handler.
-            Loaded += new RoutedEventHandler(Window1_Loaded);
+            Loaded += new RoutedEventHandler(MainWindow_Loaded);
 
             StringBuilder title = new StringBuilder();
             title.Append(Properties.Resources.ProductName);
