@@ -415,21 +415,21 @@ namespace SessionManagerGUI
 
         #region Control 
 
-        internal void SetTabItemAccessibilityDuringInstallationManagerActionLicenses(bool disable)
+        internal void SetTabItemAccessibilityDuringInstallationManagerActionLicenses(bool enable)
         {
-            this.SetTabItemAccessibilityDuringInstallationManagerAction(disable, tabItemLicenses);
+            this.SetTabItemAccessibilityDuringInstallationManagerAction(enable, tabItemLicenses);
         }
 
-        internal void SetTabItemAccessibilityDuringInstallationManagerActionSessionManager(bool disable)
+        internal void SetTabItemAccessibilityDuringInstallationManagerActionSessionManager(bool enable)
         {
-            this.SetTabItemAccessibilityDuringInstallationManagerAction(disable, tabItemSessionManager);
+            this.SetTabItemAccessibilityDuringInstallationManagerAction(enable, tabItemSessionManager);
         }
 
         /// <summary>
-        /// The parameter name is inverted: false disables every tab except keepEnabled, and true
-        /// re-enables them. Items that are not TabItems are skipped.
+        /// False disables every tab except keepEnabled, and true re-enables them. Items that are
+        /// not TabItems are skipped.
         /// </summary>
-        private void SetTabItemAccessibilityDuringInstallationManagerAction(bool disable, TabItem keepEnabled)
+        private void SetTabItemAccessibilityDuringInstallationManagerAction(bool enable, TabItem keepEnabled)
         {
             TabItem currentItem;
 
@@ -439,7 +439,7 @@ namespace SessionManagerGUI
 
                 if (currentItem != null && currentItem != keepEnabled)
                 {
-                    currentItem.IsEnabled = disable;
+                    currentItem.IsEnabled = enable;
                 }
             }
         }
