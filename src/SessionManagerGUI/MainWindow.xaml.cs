@@ -117,7 +117,7 @@ namespace SessionManagerGUI
                 Win32.COPYDATASTRUCT cds = (Win32.COPYDATASTRUCT)Marshal.PtrToStructure(lParam, typeof(Win32.COPYDATASTRUCT));
                 // dwData carries a ManagerViews value as an integer; a value outside the enum
                 // still casts and falls to the default tab in ShowView.
-                ApplicationState.ManagerViews managerViews = (ApplicationState.ManagerViews)((IntPtr)cds.dwData).ToInt32();
+                ApplicationState.ManagerViews managerViews = (ApplicationState.ManagerViews)cds.dwData.ToInt32();
 
                 if (managerViews != ApplicationState.ManagerViews.Undefined)
                 {
