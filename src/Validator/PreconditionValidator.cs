@@ -82,9 +82,9 @@ namespace torneTec.SessionManagerGUI.Validator
         /// Both flags start true. Each missing or inaccessible file can only turn its flag false,
         /// never back to true. With no installation sets or no license paths, both stay true.
         /// </summary>
-        private void DetermineCanModifyLicenseFiles(out bool? canModifyNetLicenseFiles, out bool? canModifyNetLicenseConfigFiles)
+        private void DetermineCanModifyLicenseFiles(out bool? canModifyRuntimeLicFiles, out bool? canModifyNetLicenseConfigFiles)
         {
-            canModifyNetLicenseFiles = true; //default
+            canModifyRuntimeLicFiles = true; //default
             canModifyNetLicenseConfigFiles = true; //default
             try
             {
@@ -118,14 +118,14 @@ namespace torneTec.SessionManagerGUI.Validator
                                     if (testStr == null)
                                     {
                                         MessageHandler.Instance.WriteToLog("Restriction: license.dsp file has not rw access:" + licFile.FullName, true);
-                                        canModifyNetLicenseFiles = false;
+                                        canModifyRuntimeLicFiles = false;
                                     }
                                 }
                             }
                             catch (Exception x)
                             {
                                 MessageHandler.Instance.WriteExceptionToLog("Restriction: internal error accessing license files:" + licFile.FullName, x, true);
-                                    canModifyNetLicenseFiles = false;
+                                    canModifyRuntimeLicFiles = false;
                             }
                         }
                         else
@@ -133,7 +133,7 @@ namespace torneTec.SessionManagerGUI.Validator
                             // A license path that does not exist counts as a restriction, not as
                             // "nothing to check".
                             MessageHandler.Instance.WriteToLog("Restriction: license file does not exist:" + licPath, true);
-                                canModifyNetLicenseFiles = false;
+                                canModifyRuntimeLicFiles = false;
                         }
 
                         //network license file (license.dat in the same directory):
