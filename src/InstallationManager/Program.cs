@@ -49,7 +49,7 @@ namespace InstallationManager
 
                 // The launcher does not wait for the tool. It returns 0 once the tool has started,
                 // not the tool's exit code.
-                Process process = Process.Start(startInfo);
+                Process.Start(startInfo);
             }
             catch (Exception ex) when (ex is System.IO.FileNotFoundException || ex is System.ComponentModel.Win32Exception { NativeErrorCode: 2 or 3 })
             {
