@@ -225,12 +225,12 @@ namespace torneTec.SessionManagerGUI.SupportWizardGUI
                 // binding normally updates only on lost focus, so without this, text the user is
                 // still typing would be lost.
                 this.textBoxDescription.GetBindingExpression(TextBox.TextProperty).UpdateSource();
-                string description2 = this.supportManager.UserInformation.Description;
-                if (!string.IsNullOrEmpty(description2))
+                string existingDescription = this.supportManager.UserInformation.Description;
+                if (!string.IsNullOrEmpty(existingDescription))
                 {
                     // Existing user text goes first, then three line breaks, then the new fault
                     // text. For example, "my note" becomes "my note\n\n\n<fault text>".
-                    description = string.Format("{0}\n\n\n{1}", description2, description);
+                    description = string.Format("{0}\n\n\n{1}", existingDescription, description);
                 }
             }
 
