@@ -63,13 +63,13 @@ namespace torneTec.SessionManagerGUI.SupportWizardGUI
                 this.view = view;
             }
 
-            public void DisplayError(string errroMessage)
+            public void DisplayError(string errorMessage)
             {
                 // A call already on the UI thread runs directly. Dispatcher.Invoke from that
                 // thread would also run it, but the direct call skips the queue.
                 if (view.Dispatcher.CheckAccess())
                 {
-                    view.DisplayMailError(errroMessage);
+                    view.DisplayMailError(errorMessage);
                 }
                 else
                 {
@@ -77,7 +77,7 @@ namespace torneTec.SessionManagerGUI.SupportWizardGUI
                     // box. Send priority puts the call ahead of other queued UI work.
                     view.Dispatcher.Invoke
                         (System.Windows.Threading.DispatcherPriority.Send, 
-                        new Action(() => view.DisplayMailError(errroMessage)));
+                        new Action(() => view.DisplayMailError(errorMessage)));
                 }
             }
 
