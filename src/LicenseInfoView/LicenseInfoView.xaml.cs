@@ -115,7 +115,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         {
                             StopProgressBar();
                             ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                            if (WorkerFailed(b, "Adding file(s) to Keystore failed."))
+                            if (MessageHandler.Instance.WorkerFailed(b, "Adding file(s) to Keystore failed."))
                             {
                                 NotifyUserActionCompleted("Adding file(s) to Keystore failed.");
                             }
@@ -173,18 +173,6 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         private void NotifyUserActionCompleted(string msg)
         {
             MessageHandler.Instance.WriteToLogAndDisplay(msg, Properties.Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Information, false);
-        }
-
-        /// <summary>
-        /// Returns true when the worker threw, and then logs the exception under the failure text.
-        /// </summary>
-        private static bool WorkerFailed(RunWorkerCompletedEventArgs e, string failure)
-        {
-            if (e.Error != null)
-            {
-                MessageHandler.Instance.WriteExceptionToLog(failure, e.Error, true);
-            }
-            return e.Error != null;
         }
 
         /// <summary>
@@ -270,7 +258,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         {
                             StopProgressBar();
                             ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                            if (!WorkerFailed(b, "Exporting Keystore failed.") && success)
+                            if (!MessageHandler.Instance.WorkerFailed(b, "Exporting Keystore failed.") && success)
                             {
                                 NotifyUserActionCompleted("Exporting Keystore completed.");
                             }
@@ -357,7 +345,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
                             StopProgressBar();
                             ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                            if (!WorkerFailed(b, "Importing Keystore failed.") && success)
+                            if (!MessageHandler.Instance.WorkerFailed(b, "Importing Keystore failed.") && success)
                             {
                                 NotifyUserActionCompleted("Importing Keystore completed.");
                             }
@@ -500,7 +488,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         {
                             StopProgressBar();
                             ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                            if (!WorkerFailed(b, "Merging license files failed.") && success)
+                            if (!MessageHandler.Instance.WorkerFailed(b, "Merging license files failed.") && success)
                             {
                                 NotifyUserActionCompleted("Merging license files completed.");
                             }
@@ -649,7 +637,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         RuntimeLicenseViewModel.RefreshAvailableDongles();
                         StopProgressBar();
                         ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                        if (!WorkerFailed(b, "Refreshing available licenses failed.") && success)
+                        if (!MessageHandler.Instance.WorkerFailed(b, "Refreshing available licenses failed.") && success)
                         {
                             NotifyUserActionCompleted("Refreshing available licenses completed.");
                         }
@@ -1898,7 +1886,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                             RuntimeLicenseViewModel.TriggerUIUpdates();
                             StopProgressBar();
                             ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                            if (!WorkerFailed(b, "Renewing licenses by file failed.") && success)
+                            if (!MessageHandler.Instance.WorkerFailed(b, "Renewing licenses by file failed.") && success)
                             {
                                 NotifyUserActionCompleted("Renewing licenses completed.");
                             }
@@ -1940,7 +1928,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         RuntimeLicenseViewModel.TriggerUIUpdates();
                         StopProgressBar();
                         ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                        if (!WorkerFailed(b, "Renewing licenses by keystore failed.") && success)
+                        if (!MessageHandler.Instance.WorkerFailed(b, "Renewing licenses by keystore failed.") && success)
                         {
                             NotifyUserActionCompleted("Renewing licenses completed.");
                         }
@@ -2018,7 +2006,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                         RuntimeLicenseViewModel.TriggerUIUpdates();
                         StopProgressBar();
                         ApplicationState.Instance.AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                        if (!WorkerFailed(b, "Renewing/Adding licenses failed.") && success)
+                        if (!MessageHandler.Instance.WorkerFailed(b, "Renewing/Adding licenses failed.") && success)
                         {
                             NotifyUserActionCompleted("Renewing/Adding licenses completed.");
                         }

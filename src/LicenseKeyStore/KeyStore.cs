@@ -129,9 +129,8 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
                         },
                         (a, b) =>
                         {
-                            if (b.Error != null)
+                            if (MessageHandler.Instance.WorkerFailed(b, "Reading keystore to cache threw."))
                             {
-                                MessageHandler.Instance.WriteExceptionToLog("Reading keystore to cache threw.", b.Error);
                                 success = false;
                             }
 
@@ -169,9 +168,8 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
                             },
                         (a, b) =>
                             {
-                                if (b.Error != null)
+                                if (MessageHandler.Instance.WorkerFailed(b, "Reading license files to cache threw."))
                                 {
-                                    MessageHandler.Instance.WriteExceptionToLog("Reading license files to cache threw.", b.Error);
                                     success = false;
                                 }
 
@@ -205,9 +203,8 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
                             },
                             (a, b) =>
                             {
-                                if (b.Error != null)
+                                if (MessageHandler.Instance.WorkerFailed(b, "Reading network license files to cache threw."))
                                 {
-                                    MessageHandler.Instance.WriteExceptionToLog("Reading network license files to cache threw.", b.Error);
                                     success = false;
                                 }
 

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
@@ -79,6 +80,18 @@ namespace torneTec.SessionManagerGUI.UserMessages
         public void WriteExceptionToLog(string message, Exception ex, bool isError = true)
         {
             this.WriteToLog(message + Environment.NewLine + ex, isError);
+        }
+
+        /// <summary>
+        /// Returns true when the worker threw, and then logs the exception under the failure text.
+        /// </summary>
+        public bool WorkerFailed(RunWorkerCompletedEventArgs e, string failure)
+        {
+            if (e.Error != null)
+            {
+                this.WriteExceptionToLog(failure, e.Error);
+            }
+            return e.Error != null;
         }
 
         /// <summary>
